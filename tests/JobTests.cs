@@ -45,7 +45,7 @@ public class JobTests
 						if (form.Visible && answered.Add(form))
 						{
 							FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-							lock (seen) seen.Add(form.Text + "|" + (text == null ? "" : text.GetValue(form)));
+							seen.Add(form.Text + "|" + (text == null ? "" : text.GetValue(form)));
 							form.Invoke((Action) (() => form.DialogResult = answer));
 						}
 					}
