@@ -47,6 +47,8 @@ namespace InstallHelper
 				System.Environment.ExitCode = 1;
 				return;
 			}
+			// Each warning below returns with this failure code; only success sets 0 at the end.
+			System.Environment.ExitCode = 1;
 			if (!File.Exists(args[2]))
 			{
 				System.Windows.Forms.MessageBox.Show(String.Format("Can't find the file '{0}'", args[2]), "Install Helper", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -96,6 +96,7 @@ public class JobTests
 		List<string> seen = Run(DialogResult.OK, tool, action, file);
 		Assert.Equal(2, seen.Count);
 		Assert.StartsWith("Install Helper|" + warning, seen[0]);
+		Assert.Equal("1", seen[1]);
 		Assert.False(Directory.Exists("/usr/lib/mono/gac/Tests"));
 	}
 
