@@ -120,12 +120,14 @@ namespace InstallHelper
 			int count = 1;
 			try
 			{
-				key = Registry.LocalMachine.OpenSubKey(path);
-				if (key != null)
+				using (key = Registry.LocalMachine.OpenSubKey(path))
 				{
-					// Unboxing a null or non-int value throws here, and the empty catch below
-					// absorbs it.
-					count = (int) key.GetValue(fileName);
+					if (key != null)
+					{
+						// Unboxing a null or non-int value throws here, and the empty catch below
+						// absorbs it.
+						count = (int) key.GetValue(fileName);
+					}
 				}
 			}
 			catch 
