@@ -115,12 +115,11 @@ namespace InstallHelper
 		/// </summary>
 		private static bool ReferenceCountZero(string fileName)
 		{
-			RegistryKey key;
 			string path = "Software\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs";
 			int count = 1;
 			try
 			{
-				using (key = Registry.LocalMachine.OpenSubKey(path))
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(path))
 				{
 					if (key != null)
 					{
